@@ -125,7 +125,7 @@ namespace OnePortViewer
                 try
                 {
                     m_ComPort.Open();
-                    return DeviceResult.Ok;
+                    return DeviceResult.PortOpenSuccessfull;
                 }
                 catch
                 {

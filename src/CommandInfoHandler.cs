@@ -189,8 +189,7 @@ namespace OnePortViewer
         #region Handling of Command Groups
             public String[] GetFilteredCommandGroupList(HardwareType hardwareType, String deviceID)
             {
-                // HardwareType.ModBusRtu, which DeviceManager uses, has no case here. It therefore
-                // gets null, just like any other unlisted type.
+                // A type with no case here gets null.
                 List<DeviceInfo> filteredDevices = null;
                 List<String> tmpList;
                 switch(hardwareType)
@@ -203,6 +202,7 @@ namespace OnePortViewer
                     case HardwareType.ComPort:
                         filteredDevices = this.deviceInfoList.FindAll(devInf => ((devInf.ID == deviceID) && (devInf.Interface == m_SerialCOMStr)));
                         break;
+                    case HardwareType.ModBusRtu:
                     case HardwareType.ModBus:
                         filteredDevices = this.deviceInfoList.FindAll(devInf => ((devInf.ID == deviceID) && (devInf.Interface == m_ModbusUDPStr) && (devInf.CmdGroup != "Communication")));
                         break;
@@ -244,6 +244,7 @@ namespace OnePortViewer
                     case HardwareType.ComPort:
                         filteredDevices = this.deviceInfoList.FindAll(devInf => ((devInf.ID == deviceID) && (devInf.Interface == m_SerialCOMStr)));
                         break;
+                    case HardwareType.ModBusRtu:
                     case HardwareType.ModBus:
                         filteredDevices = this.deviceInfoList.FindAll(devInf => ((devInf.ID == deviceID) && (devInf.Interface == m_ModbusUDPStr) && (devInf.CmdGroup != "Communication")));
                         break;

@@ -190,4 +190,71 @@ namespace OnePortViewer
     /// arguments.
     /// </summary>
     public delegate void SerialReceivedEventHandler(object sender, Byte[] rxdata, SerialReceivedEventArgs e);
+
+    /// <summary>
+    /// The answer of every device and port call.
+    /// </summary>
+    public enum DeviceResult
+    {
+        Ok,
+        PortOpenSuccessfull,
+        PortOpenError,
+        PortAlreadyOpened,
+        PortNotOpened,
+        PortInitError,
+        PortWrongBaudrate,
+        PortCloseError,
+        PortAlreadyClosed,
+        DeviceFound,
+        DeviceCreated,
+        DeviceRemoved,
+        DeviceRemoveError,
+        NoDevice,
+        DeviceInterfaceFound,
+        NoDeviceInterface,
+        DeviceTimeout,
+        DeviceReadWriteError,
+        DeviceReadFilterError,
+        DeviceCallbackError,
+        WriteBadCmdERR,
+        WriteBadCmdGroup
+    };
+
+    public enum HardwareType { ComPort, ModBusRtu, CanOpen, ModBus, ProfiBus };
+
+    /// <summary>
+    /// Where a device is reached: the port, its baud rate, the device's sub-address on it and the
+    /// bus type.
+    /// </summary>
+    public struct PortInfo
+    {
+        public String comPort;
+        public Int32 comBaudRate;
+        public Byte subAddress;
+        public HardwareType hardwareType;
+    }
+
+    /// <summary>
+    /// A device's transport. One instance serves every device on the same port and baud rate.
+    /// </summary>
+    public interface IDeviceInterface
+    {
+        DeviceResult OpenPort();
+        DeviceResult ClosePort();
+        DeviceResult TestPort(Byte address, Byte subAddress);
+        DeviceResult TestPort(Byte address, Byte subAddress, Int32 timeOut);
+        DeviceResult ReadCommand(CommandInfo commandInfo, Byte address, Byte subAddress, out String returnValue);
+        DeviceResult WriteCommand(CommandInfo commandInfo, Byte address, Byte subAddress);
+        DeviceResult WriteCommand(CommandInfo commandInfo, Byte address, Byte subAddress, String outValue);
+        DeviceResult StopAutoSend(Byte address, Byte subAddress);
+        DeviceResult StartTerminalView(Device device);
+        DeviceResult AddDeviceCallback(Device device);
+        DeviceResult InitDeviceCallback(Device device);
+        DeviceResult RemoveDeviceCallback(Device device);
+    }
+
+    [Serializable]
+    public class LabelInfo
+    {
+    }
 }
