@@ -19,7 +19,6 @@ namespace OnePortViewer
         private const byte m_ExceptionFlag = 0x80;
         private const int m_ExceptionAnswerLength = 5;
         public object WriteCommandLock;
-        public PortInfo m_Portinfo;
 
         private SerialPort m_ComPort;
         private List<byte> m_InputBytesBuffer;
@@ -30,7 +29,6 @@ namespace OnePortViewer
         /// </summary>
         public ModBusInterface(PortInfo portinfo)
         {
-            m_Portinfo = portinfo;
             m_InputBytesBuffer = new List<byte>();
             m_ComPortReceivedDataEvent = new AutoResetEvent(false);
             WriteCommandLock = new object();

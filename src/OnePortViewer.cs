@@ -111,7 +111,7 @@ namespace OnePortViewer
 
         private void OpenPortBackground_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            m_OpenPortWorkerResult = (e.Error == null) ? (DeviceResult)e.Result : DeviceResult.PortOpenError;
+            m_OpenPortWorkerResult = (DeviceResult)e.Result;
             m_WorkIsDone = true;
         }
         #endregion
