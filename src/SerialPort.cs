@@ -40,7 +40,6 @@ namespace OnePortViewer
         #region Variable Definitions
         private const int m_ReadPollInterval = 50;
         private System.IO.Ports.SerialPort m_Port;
-        private Thread m_ReaderThread;
 
         public event SerialReceivedEventHandler ReceivedEvent;
         public event SerialErrorEventHandler ErrorEvent;
@@ -87,9 +86,9 @@ namespace OnePortViewer
         public void Open()
         {
             m_Port.Open();
-            m_ReaderThread = new Thread(ReadLoop);
-            m_ReaderThread.IsBackground = true;
-            m_ReaderThread.Start();
+            Thread readerThread = new Thread(ReadLoop);
+            readerThread.IsBackground = true;
+            readerThread.Start();
         }
 
         public void Close()
