@@ -116,7 +116,8 @@ namespace OnePortViewer
         }
 
         /// <summary>
-        /// Opening an already open port is reported, not retried.
+        /// Opening an already open port is reported, not retried. The handlers that CloseComPort
+        /// detaches are attached again, removed first so that they are never attached twice.
         /// </summary>
         private DeviceResult OpenComPort()
         {
@@ -124,6 +125,10 @@ namespace OnePortViewer
             {
                 try
                 {
+                    m_ComPort.ReceivedEvent -= new SerialReceivedEventHandler(ComPort_DataReceived);
+                    m_ComPort.ReceivedEvent += new SerialReceivedEventHandler(ComPort_DataReceived);
+                    m_ComPort.ErrorEvent -= new SerialErrorEventHandler(ComPort_DataError);
+                    m_ComPort.ErrorEvent += new SerialErrorEventHandler(ComPort_DataError);
                     m_ComPort.Open();
                     return DeviceResult.PortOpenSuccessfull;
                 }

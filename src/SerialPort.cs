@@ -40,6 +40,7 @@ namespace OnePortViewer
         #region Variable Definitions
         private const int m_ReadPollInterval = 50;
         private System.IO.Ports.SerialPort m_Port;
+        private Thread m_ReaderThread;
 
         public event SerialReceivedEventHandler ReceivedEvent;
         public event SerialErrorEventHandler ErrorEvent;
@@ -83,12 +84,18 @@ namespace OnePortViewer
         #endregion
 
         #region Port Handling
+        /// <summary>
+        /// The reader of an earlier open ends once it sees the port closed; it is waited for, so
+        /// that two readers never take the bytes of one port.
+        /// </summary>
         public void Open()
         {
+            if (m_ReaderThread != null)
+                m_ReaderThread.Join();
             m_Port.Open();
-            Thread readerThread = new Thread(ReadLoop);
-            readerThread.IsBackground = true;
-            readerThread.Start();
+            m_ReaderThread = new Thread(ReadLoop);
+            m_ReaderThread.IsBackground = true;
+            m_ReaderThread.Start();
         }
 
         public void Close()

@@ -74,12 +74,14 @@ namespace OnePortViewer.Tests
         }
 
         [Fact]
-        public void ClosedPortTakesNoCommand()
+        public void ClosedPortTakesNoCommandUntilItIsOpenedAgain()
         {
             string value;
             Assert.Equal(DeviceResult.Ok, m_Interface.ClosePort());
             Assert.Equal(DeviceResult.PortAlreadyClosed, m_Interface.ClosePort());
             Assert.Equal(DeviceResult.PortNotOpened, m_Interface.ReadCommand(StandIn.Command("SP"), 0, 1, out value));
+            Assert.Equal(DeviceResult.PortOpenSuccessfull, m_Interface.OpenPort());
+            Assert.Equal(DeviceResult.Ok, m_Interface.TestPort(0, 1));
         }
 
         [Fact]
