@@ -174,8 +174,10 @@ namespace OnePortViewer
                                         // On a failed open, a retry runs on the parent's
                                         // background worker. This thread polls for up to 20 × 100
                                         // ms = 2 s, pumping UI messages so the worker's completion
-                                        // can be handled.
+                                        // can be handled. The window takes no input meanwhile, so
+                                        // no second CreateDevice enters the lock on this thread.
                                         m_Parent.OpenPortBackground.RunWorkerAsync(deviceInterface);
+                                        m_Parent.Enabled = false;
                                         for (int i = 0; i < 20; i++)
                                         {
                                             System.Threading.Thread.Sleep(100);
@@ -185,6 +187,7 @@ namespace OnePortViewer
                                                 break;
                                             }
                                         }
+                                        m_Parent.Enabled = true;
                                         // If the worker has not finished within 2 s, the field
                                         // still holds PortOpenError and the open counts as failed.
                                         switch (m_Parent.m_OpenPortWorkerResult)
