@@ -195,7 +195,7 @@ namespace OnePortViewer
                         m_DummyWaiter.WaitOne(100);
                         m_ComPortReceivedDataEvent.Reset();
                         string returnValue;
-                        return (this.WriteComCommand(subAddress, "OP " + subAddress.ToString(), out returnValue, 0x3e8) == DeviceResult.Ok) ? DeviceResult.Ok : DeviceResult.NoDevice;
+                        return (this.WriteComCommand(subAddress, "OP " + subAddress.ToString(), out returnValue, m_ReceivedDataTimeOut) == DeviceResult.Ok) ? DeviceResult.Ok : DeviceResult.NoDevice;
                     }
                     return DeviceResult.PortNotOpened;
                 }
