@@ -13,7 +13,7 @@ namespace OnePortViewer
     /// </summary>
     public class ModBusInterface : IDeviceInterface
     {
-        private const int m_ReceivedDataTimeOut = 0x3e8;
+        private const int m_ReceivedDataTimeOut = 1000;
         private const byte m_ReadHoldingRegisters = 0x03;
         private const byte m_WriteMultipleRegisters = 0x10;
         private const byte m_ExceptionFlag = 0x80;
