@@ -234,9 +234,7 @@ namespace OnePortViewer
 
         public DeviceResult StartTerminalView(Device device)
         {
-            TerminalWindowCOM com = null;
-
-            com = new TerminalWindowCOM(this, device);
+            TerminalWindowCOM com = new TerminalWindowCOM(this, device);
             // Modal, so this call blocks until the terminal window closes, and the window is
             // disposed afterwards.
             com.ShowDialog();
